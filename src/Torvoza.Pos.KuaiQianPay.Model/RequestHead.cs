@@ -1,0 +1,9 @@
+namespace Torvoza.Pos.KuaiQianPay.Model
+{
+    public class RequestHead
+    {
+        public string CustomerID { get; set; }
+        public string MachineID { get; set; }
+        public string uuid { get; set; }
+    }
+}
