@@ -18,7 +18,7 @@ namespace Torvoza.Eip.Tests
     {
         private const int Port = 18090;
 
-        public static BackOfficeServer Server { get; } = Start();
+        public static BackOfficeServer StandIn { get; } = Start();
 
         private static BackOfficeServer Start()
         {
@@ -36,7 +36,7 @@ namespace Torvoza.Eip.Tests
         /// </summary>
         public static WebPay Login(string shopID = "S001", string machine = "M01")
         {
-            _ = Server;
+            _ = StandIn;
             GlobalObject.ShopID = shopID;
             GlobalObject.UserID = "U01";
             GlobalRegent.GlobalRegentObject.Machine = machine;
@@ -61,7 +61,7 @@ namespace Torvoza.Eip.Tests
         /// </summary>
         public static DataRow[] Saved(string table, string billID)
         {
-            return Server.Table(table).AsEnumerable().Where(x => x["CheckID"] as string == billID).ToArray();
+            return StandIn.Table(table).AsEnumerable().Where(x => x["CheckID"] as string == billID).ToArray();
         }
 
         public static string NewBill()
@@ -75,12 +75,12 @@ namespace Torvoza.Eip.Tests
         public static string AddShop(params string[] rows)
         {
             var shopID = "S" + Guid.NewGuid().ToString("N").Substring(0, 8);
-            lock (Server.Store)
+            lock (StandIn.Store)
             {
                 foreach (var definition in rows.Prepend("Customer:Customer_Name=" + shopID))
                 {
                     var parts = definition.Split(new[] { ':' }, 2);
-                    var table = Server.Table(parts[0]);
+                    var table = StandIn.Table(parts[0]);
                     var row = table.NewRow();
                     row["Customer_ID"] = shopID;
                     foreach (var pair in parts[1].Split(',').Where(x => x.Length > 0))
