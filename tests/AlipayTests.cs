@@ -1,3 +1,4 @@
+using System;
 using System.Linq;
 using System.Threading;
 using Torvoza.Taobao.Agent;
@@ -70,7 +71,12 @@ namespace Torvoza.Eip.Tests
             var url = service.Url;
             service.Url = "http://127.0.0.1:1/";
             var count = StandIn.Alipay.Trades.Count;
-            using (var dialogs = new Dialogs(Code, "2026121400000000000000000001", null) { OnConfirm = () => service.Url = url })
+            Func<string> reconnected = () =>
+            {
+                service.Url = url;
+                return "2026121400000000000000000001";
+            };
+            using (var dialogs = new Dialogs(Code, reconnected, null))
             {
                 Assert.False(webPay.TaobaoPay2(Payment((1, 12.50m)), NewBill()));
                 Assert.Equal(2, dialogs.Messages.Count);

@@ -8,25 +8,20 @@ using Regent.PosOne;
 namespace Torvoza.Eip.Tests
 {
     /// <summary>
-    /// Answers the dialogs while a job runs: the next answer is typed into the payment-code or trade-number dialog
-    /// (null or none left: Cancel); message boxes are recorded and closed.
+    /// Answers the dialogs while a job runs: the next answer (a text, or a function that gives it when the dialog opens) is
+    /// typed into the payment-code or trade-number dialog (null or none left: Cancel); message boxes are recorded and closed.
     /// </summary>
     public sealed class Dialogs : IDisposable
     {
-        private readonly Queue<string> _answers;
+        private readonly Queue<object> _answers;
         private readonly Timer _timer = new Timer { Interval = 100 };
         private bool _busy;
 
         public List<string> Messages { get; } = new List<string>();
 
-        /// <summary>
-        /// Called when a trade-number dialog opens, before it is answered.
-        /// </summary>
-        public Action OnConfirm { get; set; }
-
-        public Dialogs(params string[] answers)
+        public Dialogs(params object[] answers)
         {
-            _answers = new Queue<string>(answers);
+            _answers = new Queue<object>(answers);
             _timer.Tick += Tick;
             _timer.Start();
         }
@@ -46,8 +41,8 @@ namespace Torvoza.Eip.Tests
             _busy = true;
             form.BeginInvoke(new Action(() =>
             {
-                if (form is PosPayConfirmForm) OnConfirm?.Invoke();
-                var answer = _answers.Count > 0 ? _answers.Dequeue() : null;
+                var next = _answers.Count > 0 ? _answers.Dequeue() : null;
+                var answer = next is Func<string> give ? give() : (string)next;
                 form.Controls.OfType<TextBox>().First().Text = answer;
                 try
                 {
