@@ -28,9 +28,13 @@ namespace Server
                 var kind = PaymentCodes.Kind((string)request["authcode"]);
                 if (kind == null) return Answer(1, "付款码错误", null);
                 if (Trades.Any(x => x.OutTradeNo == reqsn)) return Answer(1, "商户订单号重复", null);
-                var trade = new Trade { OutTradeNo = reqsn, TradeNo = PaymentCodes.Number(20), Kind = kind, PayCode = PaymentCodes.Number(28), Amount = amount, Status = "0000" };
+                var trade = new Trade
+                {
+                    OutTradeNo = reqsn, TradeNo = PaymentCodes.Number(20), Kind = kind, PayCode = PaymentCodes.Number(28), Amount = amount,
+                    Terminal = (string)JObject.Parse((string)request["payinfo"])["termno"]
+                };
                 Trades.Add(trade);
-                PaymentCodes.Print("AllInPay pay", $"reqsn {reqsn} trxid {trade.TradeNo} {kind} {amount / 100m:f2} SUCCESS");
+                PaymentCodes.Print("AllInPay pay", $"terminal {trade.Terminal} reqsn {reqsn} trxid {trade.TradeNo} {kind} {amount / 100m:f2} SUCCESS");
                 return Answer(0, "交易成功", new
                 {
                     trxid = trade.TradeNo, chnltrxid = trade.PayCode, reqsn, trxcode = TrxCodes[kind], cusid, fintime = PaymentCodes.Time(trade.Time), trxamt = amount
