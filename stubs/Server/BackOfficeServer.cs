@@ -20,7 +20,7 @@ namespace Server
 
         public DataSet Store { get; } = new DataSet();
 
-        public Alipay Alipay { get; }
+        public Alipay Alipay { get; } = new Alipay();
         public WeiXinPay WeiXinPay { get; } = new WeiXinPay();
         public AllInPay AllInPay { get; } = new AllInPay();
         public UnionPay UnionPay { get; } = new UnionPay();
@@ -32,7 +32,6 @@ namespace Server
             StoreFile = Path.GetFullPath(storeFile);
             Store.ReadXml(File.Exists(StoreFile) ? StoreFile : Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "EipData.xml"), XmlReadMode.ReadSchema);
             Store.AcceptChanges();
-            Alipay = new Alipay();
             KuaiQian = new KuaiQian(this);
             _listener.Prefixes.Add($"http://127.0.0.1:{port}/");
         }
@@ -119,7 +118,8 @@ namespace Server
                     return Write(table, table.AsEnumerable().Where(x => Convert.ToString(x[(string)select["keyField"]], CultureInfo.InvariantCulture) == keyValue).ToArray());
                 case "query":
                     var query = JObject.Parse(body);
-                    return Write(Table((string)query["table"]), Select(Table((string)query["table"]), (string)query["where"]));
+                    table = Table((string)query["table"]);
+                    return Write(table, Select(table, (string)query["where"]));
                 case "save":
                     Save(body);
                     return "OK";
