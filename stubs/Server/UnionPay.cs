@@ -30,7 +30,7 @@ namespace Server
 
         public string Handle(string action, JObject request)
         {
-            if (string.IsNullOrEmpty((string)request["encryKey"])) return Answer(1, "密钥不能为空", null);
+            if (string.IsNullOrEmpty((string)request["encryKey"])) return AllInPay.Answer(1, "密钥不能为空", null);
             var amount = PaymentCodes.Fen(request["amount"], false);
             var now = DateTime.Now;
             switch (action)
@@ -38,21 +38,21 @@ namespace Server
                 case "ScanCodePay":
                     var code = (string)request["authCode"];
                     var kind = PaymentCodes.Kind(code);
-                    if (kind == null) return Answer(1, "付款码无效", null);
+                    if (kind == null) return AllInPay.Answer(1, "付款码无效", null);
                     var trade = new Trade { OutTradeNo = PaymentCodes.Number(20), TradeNo = PaymentCodes.Number(28), Kind = kind, PayCode = code, Amount = amount };
                     ScanTrades.Add(trade);
                     PaymentCodes.Print("UnionPay scan pay", $"orderId {trade.OutTradeNo} {WalletNames[kind]} {amount / 100m:f2} SUCCESS");
-                    return Answer(0, "交易成功", new
+                    return AllInPay.Answer(0, "交易成功", new
                     {
                         orderId = trade.OutTradeNo, thirdPartyOrderId = trade.TradeNo, thirdPartyName = WalletNames[kind], originalPayCode = code,
                         amount, originalTransactionTime = PaymentCodes.Time(trade.Time)
                     });
                 case "ScanCodeRefund":
                     trade = ScanTrades.FirstOrDefault(x => x.OutTradeNo == (string)request["originalTradeNo"]);
-                    if (trade == null) return Answer(1, "原交易不存在", null);
-                    if (!trade.Refund(amount, (string)request["outTradeNo"])) return Answer(1, "退款金额超过原交易可退金额", null);
+                    if (trade == null) return AllInPay.Answer(1, "原交易不存在", null);
+                    if (!trade.Refund(amount, (string)request["outTradeNo"])) return AllInPay.Answer(1, "退款金额超过原交易可退金额", null);
                     PaymentCodes.Print("UnionPay scan refund", $"orderId {trade.OutTradeNo} {amount / 100m:f2} refunded {trade.Refunded / 100m:f2}");
-                    return Answer(0, "退款成功", new
+                    return AllInPay.Answer(0, "退款成功", new
                     {
                         orderId = trade.OutTradeNo, thirdPartyOrderId = trade.TradeNo, thirdPartyName = WalletNames[trade.Kind], payCode = trade.PayCode,
                         refundInvoiceAmount = amount, dealDate = now.ToString("yyyyMMdd"), dealTime = now.ToString("HHmmss")
@@ -64,8 +64,8 @@ namespace Server
                     if (action == "SwipeCardRefund")
                     {
                         sale = CardTrades.FirstOrDefault(x => x.Terminal == terminal && x.TradeNo == (string)request["traceNo"]);
-                        if (sale == null) return Answer(1, "原交易不存在", null);
-                        if (!sale.Refund(amount, (string)request["outTradeNo"])) return Answer(1, "退款金额超过原交易可退金额", null);
+                        if (sale == null) return AllInPay.Answer(1, "原交易不存在", null);
+                        if (!sale.Refund(amount, (string)request["outTradeNo"])) return AllInPay.Answer(1, "退款金额超过原交易可退金额", null);
                     }
                     _traceNos.TryGetValue(terminal ?? "", out var traceNo);
                     _traceNos[terminal ?? ""] = ++traceNo;
@@ -73,18 +73,13 @@ namespace Server
                     if (sale == null) CardTrades.Add(trade);
                     PaymentCodes.Print("UnionPay card " + (sale == null ? "pay" : "refund of trace " + sale.TradeNo),
                         $"terminal {terminal} trace {trade.TradeNo} card {PaymentCodes.Mask(CardNo)} type {CardType} {amount / 100m:f2}");
-                    return Answer(0, "交易成功", new
+                    return AllInPay.Answer(0, "交易成功", new
                     {
                         tid = terminal, mid = (string)request["merchantCode"], umsTraceNo = trade.OutTradeNo, transactionId = PaymentCodes.Number(20),
                         cardType = CardType, realFee = amount, traceTime = PaymentCodes.Time(now), traceNo = trade.TradeNo, cardNo = PaymentCodes.Mask(CardNo)
                     });
-                default: return Answer(1, "未知交易 " + action, null);
+                default: return AllInPay.Answer(1, "未知交易 " + action, null);
             }
-        }
-
-        private static string Answer(int code, string message, object data)
-        {
-            return AllInPay.Answer(code, message, data);
         }
     }
 }
