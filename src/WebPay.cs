@@ -191,7 +191,7 @@ namespace Torvoza.Eip
                             while (true)
                             {
                                 var result = Alipay2API.alipay_trade_query(aliPayRequst.out_trade_no, new Dictionary<string, string> { { "app_auth_token", GlobalRegent.TaobaoMD5Key } });
-                                if (result.response.code == "10003" || result.response.trade_status.Equals("WAIT_BUYER_PAY", StringComparison.OrdinalIgnoreCase))
+                                if (result.response.code == "10003" || result.response.trade_status == null || result.response.trade_status.Equals("WAIT_BUYER_PAY", StringComparison.OrdinalIgnoreCase))
                                 {
                                     count += 2;
                                     if (count == 60)
@@ -957,7 +957,7 @@ namespace Torvoza.Eip
                 else
                 {
                     var err = ConvertService.ConvertToString(result["Message"]);
-                    BusinessCommon.WriteAllInPayTextLog($"支付失败；商户交易单号:{reqsn},交易金额:{trxamt / 100},错误信息:{err}");
+                    BusinessCommon.WriteAllInPayTextLog($"支付失败；商户交易单号:{reqsn},交易金额:{trxamt / 100m},错误信息:{err}");
                     BusinessCommon.ShowMessage(err);
 
                     return false;
@@ -1061,7 +1061,7 @@ namespace Torvoza.Eip
                 else
                 {
                     var err = ConvertService.ConvertToString(result["Message"]);
-                    BusinessCommon.WriteAllInPayTextLog($"退款失败；商户退款交易单号:{reqsn},商户交易单号:{oldtrxid},交易金额:{trxamt / 100},错误信息:{err}");
+                    BusinessCommon.WriteAllInPayTextLog($"退款失败；商户退款交易单号:{reqsn},商户交易单号:{oldtrxid},交易金额:{trxamt / 100m},错误信息:{err}");
                     BusinessCommon.ShowMessage(err);
 
                     return false;
@@ -1217,7 +1217,7 @@ namespace Torvoza.Eip
                 else
                 {
                     var err = ConvertService.ConvertToString(result["Message"]);
-                    BusinessCommon.WriteUnionPayTextLog($"扫码支付失败；商户交易单号:{payjnlno},交易金额:{trxamt / 100},错误信息:{err}");
+                    BusinessCommon.WriteUnionPayTextLog($"扫码支付失败；商户交易单号:{payjnlno},交易金额:{trxamt / 100m},错误信息:{err}");
                     BusinessCommon.ShowMessage(err);
 
                     return false;
@@ -1320,7 +1320,7 @@ namespace Torvoza.Eip
                 else
                 {
                     var err = ConvertService.ConvertToString(result["Message"]);
-                    BusinessCommon.WriteUnionPayTextLog($"扫码退款失败；商户退款交易单号:{reqsseqno},商户交易单号:{oldpayjnlno},交易金额:{trxamt / 100},错误信息:{err}");
+                    BusinessCommon.WriteUnionPayTextLog($"扫码退款失败；商户退款交易单号:{reqsseqno},商户交易单号:{oldpayjnlno},交易金额:{trxamt / 100m},错误信息:{err}");
                     BusinessCommon.ShowMessage(err);
 
                     return false;
@@ -1421,7 +1421,7 @@ namespace Torvoza.Eip
                 else
                 {
                     var err = ConvertService.ConvertToString(result["Message"]);
-                    BusinessCommon.WriteUnionPayTextLog($"刷卡支付失败；商户交易单号:{payjnlno},交易金额:{trxamt / 100},错误信息:{err}");
+                    BusinessCommon.WriteUnionPayTextLog($"刷卡支付失败；商户交易单号:{payjnlno},交易金额:{trxamt / 100m},错误信息:{err}");
                     BusinessCommon.ShowMessage(err);
 
                     return false;
@@ -1525,7 +1525,7 @@ namespace Torvoza.Eip
                 else
                 {
                     var err = ConvertService.ConvertToString(result["Message"]);
-                    BusinessCommon.WriteUnionPayTextLog($"刷卡退款失败；商户退款交易单号:{reqsn},商户交易单号:{oldtrxid},交易金额:{trxamt / 100},错误信息:{err}");
+                    BusinessCommon.WriteUnionPayTextLog($"刷卡退款失败；商户退款交易单号:{reqsn},商户交易单号:{oldtrxid},交易金额:{trxamt / 100m},错误信息:{err}");
                     BusinessCommon.ShowMessage(err);
 
                     return false;

@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Linq;
 using Xunit;
 using static Torvoza.Eip.Tests.BackOffice;
@@ -14,10 +15,14 @@ namespace Torvoza.Eip.Tests
         {
             var webPay = Login();
             var bill = NewBill();
-            using (new Dialogs(Code))
+            using (var dialogs = new Dialogs(Code, "ABCDEFGHIJKLMNOPQR"))
             {
                 Assert.True(webPay.AllInPaySale(Payment((0, 20m), (21, 15.20m)), bill));
+                Assert.False(Login().AllInPaySale(Payment((21, 15.25m)), NewBill()));
+                Assert.Equal(new[] { "付款码错误" }, dialogs.Messages);
             }
+            var log = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Log", $"AllInPay{DateTime.Now:yyyyMMdd}.txt");
+            Assert.EndsWith("交易金额:15.25,错误信息:付款码错误", File.ReadLines(log).Last());
             var row = Saved("CheckAllInPay", bill).Single();
             var trade = StandIn.AllInPay.Trades.Last();
             Assert.Equal((trade.TradeNo, trade.PayCode, trade.OutTradeNo), (row["TradeNo"], row["TradeNo1"], row["OutTradeNo"]));
