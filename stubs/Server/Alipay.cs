@@ -23,9 +23,9 @@ namespace Server
             {
                 case "alipay.trade.pay": return Pay(biz, outTradeNo, trade);
                 case "alipay.trade.query":
-                    // a trade that waits for the buyer is not found by the first query yet
+                    // a trade that waits for the buyer is not found by the first query yet, and is paid by the second
                     if (trade == null || ++trade.Queries == 1 && trade.Status == "WAIT_BUYER_PAY") return NotExist();
-                    if (trade.Queries >= 2 && trade.Status == "WAIT_BUYER_PAY") trade.Status = "TRADE_SUCCESS";
+                    if (trade.Status == "WAIT_BUYER_PAY") trade.Status = "TRADE_SUCCESS";
                     return Answer("10000", "Success", null, null, trade);
                 case "alipay.trade.refund":
                     if (trade == null) return NotExist();
