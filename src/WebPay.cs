@@ -927,14 +927,13 @@ namespace Torvoza.Eip
                 var encrypt = new EncryptNew();
                 encrypt.SetKEY = new byte[] { 0, 0, 0, 0, 0, 0, 0, 0 };
                 encrypt.SetVI = new byte[] { 0, 0, 0, 0, 0, 0, 0, 0 };
-                var encryption = encrypt;
                 var request = new
                 {
                     orgid,
                     appid = "",
                     cusid,
-                    key = encryption.Encode(encryKey),
-                    vec = encryption.Encode(encryVec),
+                    key = encrypt.Encode(encryKey),
+                    vec = encrypt.Encode(encryVec),
                     trxamt,
                     reqsn,
                     authcode = inputTabaoBarcodeForm.Barcode,
@@ -1030,14 +1029,13 @@ namespace Torvoza.Eip
                 var encrypt = new EncryptNew();
                 encrypt.SetKEY = new byte[] { 0, 0, 0, 0, 0, 0, 0, 0 };
                 encrypt.SetVI = new byte[] { 0, 0, 0, 0, 0, 0, 0, 0 };
-                var encryption = encrypt;
                 var request = new
                 {
                     orgid,
                     appid = "",
                     cusid,
-                    key = encryption.Encode(encryKey),
-                    vec = encryption.Encode(encryVec),
+                    key = encrypt.Encode(encryKey),
+                    vec = encrypt.Encode(encryVec),
                     trxamt,
                     reqsn,
                     oldTradeNo,
@@ -1185,11 +1183,10 @@ namespace Torvoza.Eip
                 var encrypt = new EncryptNew();
                 encrypt.SetKEY = new byte[] { 0, 0, 0, 0, 0, 0, 0, 0 };
                 encrypt.SetVI = new byte[] { 0, 0, 0, 0, 0, 0, 0, 0 };
-                var encryption = encrypt;
                 var request = new
                 {
                     orgCode,
-                    encryKey = encryption.Encode(encryKey),
+                    encryKey = encrypt.Encode(encryKey),
                     merchantCode, //银联商编
                     termCode, //终端号
                     amount = trxamt, //交易金额
@@ -1288,11 +1285,10 @@ namespace Torvoza.Eip
                 var encrypt = new EncryptNew();
                 encrypt.SetKEY = new byte[] { 0, 0, 0, 0, 0, 0, 0, 0 };
                 encrypt.SetVI = new byte[] { 0, 0, 0, 0, 0, 0, 0, 0 };
-                var encryption = encrypt;
                 var request = new
                 {
                     orgCode,
-                    encryKey = encryption.Encode(encryKey),
+                    encryKey = encrypt.Encode(encryKey),
                     merchantCode, //银联商编
                     termCode, //终端号
                     amount = (long)Math.Abs(dTotalFee * 100), //交易金额
@@ -1389,11 +1385,10 @@ namespace Torvoza.Eip
                 var encrypt = new EncryptNew();
                 encrypt.SetKEY = new byte[] { 0, 0, 0, 0, 0, 0, 0, 0 };
                 encrypt.SetVI = new byte[] { 0, 0, 0, 0, 0, 0, 0, 0 };
-                var encryption = encrypt;
                 var request = new
                 {
                     orgCode,
-                    encryKey = encryption.Encode(encryKey),
+                    encryKey = encrypt.Encode(encryKey),
                     merchantCode, //银联商编
                     termCode = cashierCode, //收银机号
                     amount = trxamt, //交易金额
@@ -1492,11 +1487,10 @@ namespace Torvoza.Eip
                 var encrypt = new EncryptNew();
                 encrypt.SetKEY = new byte[] { 0, 0, 0, 0, 0, 0, 0, 0 };
                 encrypt.SetVI = new byte[] { 0, 0, 0, 0, 0, 0, 0, 0 };
-                var encryption = encrypt;
                 var request = new
                 {
                     orgCode,
-                    encryKey = encryption.Encode(encryKey),
+                    encryKey = encrypt.Encode(encryKey),
                     merchantCode, //银联商编
                     termCode = cashierCode, //收银机号
                     amount = (long)Math.Abs(dTotalFee * 100), //交易金额
