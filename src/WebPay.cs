@@ -675,12 +675,12 @@ namespace Torvoza.Eip
             try
             {
                 #region 交易判断
-                DataRow drAlipay = GenericObject.GetDataRowByDataTableSelect(dtPayment, "PaymentPlatformID = 2 And Amount <> 0");
-                if (drAlipay == null)
+                DataRow drWeixin = GenericObject.GetDataRowByDataTableSelect(dtPayment, "PaymentPlatformID = 2 And Amount <> 0");
+                if (drWeixin == null)
                 {
                     return true;
                 }
-                decimal dTotalFee = GenericObject.ConvertToDecimal(drAlipay["Amount"]);
+                decimal dTotalFee = GenericObject.ConvertToDecimal(drWeixin["Amount"]);
                 if (dTotalFee == 0)
                 {
                     return true;
@@ -986,13 +986,13 @@ namespace Torvoza.Eip
             try
             {
                 #region 交易判断
-                var drAlipay = GenericObject.GetDataRowByDataTableSelect(dtPayment,
+                var drAllInPay = GenericObject.GetDataRowByDataTableSelect(dtPayment,
                     "PaymentPlatformID = 21 And Amount <> 0");
-                if (drAlipay == null)
+                if (drAllInPay == null)
                 {
                     return true;
                 }
-                var dTotalFee = GenericObject.ConvertToDecimal(drAlipay["Amount"]);
+                var dTotalFee = GenericObject.ConvertToDecimal(drAllInPay["Amount"]);
                 if (dTotalFee == 0)
                 {
                     return true;
@@ -1002,8 +1002,8 @@ namespace Torvoza.Eip
                     BusinessCommon.ShowMessage("离线不能使用通联扫码支付");
                     return false;
                 }
-                var dtCheckAlipay = Com.Agent.Common.SelectTableDataByID("CheckAllInPay", "", "CheckID", oldBillID);
-                if (!GenericObject.IsHasRow(dtCheckAlipay))
+                var dtCheckAllInPay = Com.Agent.Common.SelectTableDataByID("CheckAllInPay", "", "CheckID", oldBillID);
+                if (!GenericObject.IsHasRow(dtCheckAllInPay))
                 {
                     BusinessCommon.ShowMessage("原单没有使用通联扫码支付，不能使用通联扫码支付退款！");
                     return false;
@@ -1022,9 +1022,9 @@ namespace Torvoza.Eip
                 dlg.Caption = "正在发送交易请求";
                 dlg.Refresh();
 
-                var oldtrxid = ConvertService.ConvertToString(dtCheckAlipay.Rows[0]["OutTradeNo"]);
+                var oldtrxid = ConvertService.ConvertToString(dtCheckAllInPay.Rows[0]["OutTradeNo"]);
                 var trxamt = (long)(Math.Abs(dTotalFee) * 100);
-                var oldTradeNo = GenericObject.ConvertToString(dtCheckAlipay.Rows[0]["TradeNo"]);
+                var oldTradeNo = GenericObject.ConvertToString(dtCheckAllInPay.Rows[0]["TradeNo"]);
                 var reqsn = Guid.NewGuid().ToString().Replace("-", "");
                 var encrypt = new EncryptNew();
                 encrypt.SetKEY = new byte[] { 0, 0, 0, 0, 0, 0, 0, 0 };
@@ -1259,8 +1259,8 @@ namespace Torvoza.Eip
                     BusinessCommon.ShowMessage("离线不能使用银联扫码支付");
                     return false;
                 }
-                var dtCheckAlipay = Com.Agent.Common.SelectTableDataByID("UnionpayHistory", "", "CheckID", oldBillID);
-                if (!GenericObject.IsHasRow(dtCheckAlipay))
+                var dtCheckUnionPay = Com.Agent.Common.SelectTableDataByID("UnionpayHistory", "", "CheckID", oldBillID);
+                if (!GenericObject.IsHasRow(dtCheckUnionPay))
                 {
                     BusinessCommon.ShowMessage("原单没有使用银联扫码支付，不能使用银联扫码支付退款！");
                     return false;
@@ -1279,7 +1279,7 @@ namespace Torvoza.Eip
                 dlg.Caption = "正在发送交易请求";
                 dlg.Refresh();
 
-                var oldpayjnlno = ConvertService.ConvertToString(dtCheckAlipay.Rows[0]["OrderId"]);
+                var oldpayjnlno = ConvertService.ConvertToString(dtCheckUnionPay.Rows[0]["OrderId"]);
                 var trxamt = (long)(Math.Abs(dTotalFee) * 100);
                 var reqsseqno = Guid.NewGuid().ToString().Replace("-", "");
                 var encrypt = new EncryptNew();
@@ -1461,8 +1461,8 @@ namespace Torvoza.Eip
                     BusinessCommon.ShowMessage("离线不能使用银联刷卡支付");
                     return false;
                 }
-                var dtCheckAlipay = Com.Agent.Common.SelectTableDataByID("UnionpayHistory", "", "CheckID", oldBillID);
-                if (!GenericObject.IsHasRow(dtCheckAlipay))
+                var dtCheckUnionPay = Com.Agent.Common.SelectTableDataByID("UnionpayHistory", "", "CheckID", oldBillID);
+                if (!GenericObject.IsHasRow(dtCheckUnionPay))
                 {
                     BusinessCommon.ShowMessage("原单没有使用银联刷卡支付，不能使用银联刷卡支付退款！");
                     return false;
@@ -1481,7 +1481,7 @@ namespace Torvoza.Eip
                 dlg.Caption = "正在发送交易请求";
                 dlg.Refresh();
 
-                var oldtrxid = ConvertService.ConvertToString(dtCheckAlipay.Rows[0]["TraceNo"]);
+                var oldTraceNo = ConvertService.ConvertToString(dtCheckUnionPay.Rows[0]["TraceNo"]);
                 var trxamt = (long)(Math.Abs(dTotalFee) * 100);
                 var reqsn = Guid.NewGuid().ToString().Replace("-", "");
                 var encrypt = new EncryptNew();
@@ -1497,7 +1497,7 @@ namespace Torvoza.Eip
                     cashSn, //收银员工号
                     outTradeNo = reqsn, //商户退款交易单号
                     service, //服务终端号
-                    traceNo = oldtrxid
+                    traceNo = oldTraceNo
                 };
                 //发送请求
                 var requestParams = JsonConvert.SerializeObject(request);
@@ -1519,7 +1519,7 @@ namespace Torvoza.Eip
                 else
                 {
                     var err = ConvertService.ConvertToString(result["Message"]);
-                    BusinessCommon.WriteUnionPayTextLog($"刷卡退款失败；商户退款交易单号:{reqsn},商户交易单号:{oldtrxid},交易金额:{trxamt / 100m},错误信息:{err}");
+                    BusinessCommon.WriteUnionPayTextLog($"刷卡退款失败；商户退款交易单号:{reqsn},商户交易单号:{oldTraceNo},交易金额:{trxamt / 100m},错误信息:{err}");
                     BusinessCommon.ShowMessage(err);
 
                     return false;
