@@ -1562,7 +1562,7 @@ namespace Torvoza.Eip
                 drNew["PayCode"] = isSwipeCard ? "" : data[isReturnAmount ? "payCode" : "originalPayCode"];
                 drNew["PayMoney"] = ConvertService.ConvertToDecimal(data[isSwipeCard ? "realFee" : isReturnAmount ? "refundInvoiceAmount" : "amount"]) / 100;
 
-                drNew["PayMode"] = isReturnAmount ? (isSwipeCard ? "BANKCARDREFUND" : "CODE_SCAN_REFUND") + "" : isSwipeCard ? "BANKCARD" : "CODE_SCAN";
+                drNew["PayMode"] = isReturnAmount ? (isSwipeCard ? "BANKCARDREFUND" : "CODE_SCAN_REFUND") : isSwipeCard ? "BANKCARD" : "CODE_SCAN";
                 var trxTime = isSwipeCard ? ConvertService.ConvertToString(data["traceTime"]) :
                     isReturnAmount ? ConvertService.ConvertToString(data["dealDate"]) + ConvertService.ConvertToString(data["dealTime"]) :
                     ConvertService.ConvertToString(data["originalTransactionTime"]);
