@@ -2077,7 +2077,7 @@ namespace Torvoza.Eip
                 string requestParams = JsonConvert.SerializeObject(param);
                 var response = LcYunMiPayBusiness.ScanPayReturn(requestParams);
 
-                var serviceResponse = JsonConvert.DeserializeObject<KuaiQianModel.ServiceResponse>(response);
+                var serviceResponse = JsonConvert.DeserializeObject<LcYunMiModel.ServiceResponse>(response);
                 if (serviceResponse.code == 0)
                 {
                     var appData = JsonConvert.DeserializeObject(serviceResponse.result) as JObject;
