@@ -70,7 +70,7 @@ namespace Torvoza.Eip.Tests
         }
 
         /// <summary>
-        /// Adds a shop S00n to the back office with the given rows, each "Table:Column=value,Column=value".
+        /// Adds a new shop to the back office with the given rows, each "Table:Column=value,Column=value".
         /// </summary>
         public static string AddShop(params string[] rows)
         {
